@@ -12,6 +12,19 @@ namespace Base
 	// ChildProcess.  Tight, intentionally limited (relative to .NET Process) portable class to
 	// spawn a child process.
 
+	public interface IProcessReaper
+	{
+		IDisposable ReapProcess(int parentpid, int childpid);
+	}
+
+	public enum ChildProcessState
+	{
+		Init,
+		Running,
+		Done,
+		Disposed
+	}
+
 	public class NullProcessReaper : IProcessReaper
 	{
 		class _Disposable : IDisposable
@@ -237,7 +250,7 @@ namespace Base
 				if (_state == s)
 					return;
 
-			throw new InvalidOperationException("Invalid state (" + _state.ToString() + ") for this operation");
+			throw new ChildProcessInvalidStateException(states, _state);
 		}
 
 		public ChildProcessStartInfo StartInfo
