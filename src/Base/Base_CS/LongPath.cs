@@ -79,6 +79,7 @@ namespace Base.IO
 			if (fn == null)
 				return null;
 
+			fn = GetFileName(fn);
 			int idx = fn.LastIndexOf('.');
 			if (idx >= 0 && idx < fn.Length - 1)
 				return fn.Substring(idx);
