@@ -104,10 +104,22 @@ namespace Base.Tests
 					p.WaitForExit();
 					Assert.True(reaper.Disposed);
 				}
+
+				ChildProcess.ProcessReaper = null;
+				var error = new StringWriter();
+				Console.SetError(error);
+				using (var p = new ChildProcess())
+				{
+					p.StartInfo.FileName = "true";
+					p.StartInfo.EnableProcessReaper = true;
+					p.Start();
+				}
+				Assert.Contains("no process reaper is configured", error.ToString());
 			}
 			finally
 			{
 				ChildProcess.ProcessReaper = null;
+				Console.SetError(new StreamWriter(Console.OpenStandardError()) { AutoFlush = true });
 			}
 		}
 
