@@ -163,6 +163,10 @@ namespace Base.Tests
 				Assert.Equal("streamed", await _Send(server, EasyHttp.ContentFromStream(new MemoryStream(Encoding.UTF8.GetBytes("streamed")), "text/plain"), EasyHttp.HttpMethod.Put));
 				Assert.Equal("text/plain", server.Headers["Content-Type"]);
 
+				// a stream that can't seek, as a network stream
+				var unseekable = new CryptoStream(new MemoryStream(Encoding.UTF8.GetBytes("streamed")), new ToBase64Transform(), CryptoStreamMode.Read);
+				Assert.Equal("c3RyZWFtZWQ=", await _Send(server, EasyHttp.ContentFromStream(unseekable)));
+
 				var form = new EasyHttp.MultiPartFormContent();
 				form.Add(EasyHttp.ContentFromString("v"), "field");
 				form.Add(EasyHttp.ContentFromString("data", "text/plain"), "file", "f.txt");
@@ -207,6 +211,12 @@ namespace Base.Tests
 				Assert.Equal("POST " + hash + " text/plain", server.Headers["X-Signature"]);
 				Assert.Equal("signed", Encoding.UTF8.GetString(server.Body));
 
+				// a stream already past its start is hashed and sent from there
+				var rest = new MemoryStream(Encoding.UTF8.GetBytes("xxsigned")) { Position = 2 };
+				await EasyHttp.PostAsync(new EasyHttp.Params { Url = server.Url + "echo", Content = EasyHttp.ContentFromStream(rest, "text/plain") }, auth: new AuthProvider { Allow = true });
+				Assert.Equal("POST " + hash + " text/plain", server.Headers["X-Signature"]);
+				Assert.Equal("signed", Encoding.UTF8.GetString(server.Body));
+
 				await Assert.ThrowsAsync<BaseException>(() => EasyHttp.PostAsync(p, auth: new AuthProvider { Allow = false }));
 			}
 		}
@@ -222,21 +232,40 @@ namespace Base.Tests
 			}
 		}
 
+		// answers one request and gives its head: HttpListener would refuse a Host other than its own
+		static async Task<string> _ServeOnce(TcpListener listener)
+		{
+			using (var client = await listener.AcceptTcpClientAsync())
+			{
+				var stream = client.GetStream();
+				var reader = new StreamReader(stream);
+				var head = "";
+				string line;
+				while ((line = await reader.ReadLineAsync()) != "")
+					head += line + "\n";
+				await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: 0\r\n\r\n"));
+				return head;
+			}
+		}
+
 		[Fact]
 		public async Task DnsProviderResolvesNames()
 		{
-			using (var server = new EchoServer())
+			using (var listener = new TcpListener(IPAddress.Loopback, 0))
 			{
+				listener.Start();
 				var dns = new DnsProvider();
 				EasyHttp.DnsProvider = dns;
 				try
 				{
-					var url = server.Url.Replace("127.0.0.1", "made-up-host.invalid") + "named";
-					var result = await EasyHttp.GetAsync(new EasyHttp.Params { Url = url });
+					var authority = "made-up-host.invalid:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+					var head = _ServeOnce(listener);
+					var result = await EasyHttp.GetAsync(new EasyHttp.Params { Url = "http://" + authority + "/named" });
 
 					Assert.Equal("made-up-host.invalid", dns.Asked);
 					Assert.Equal(HttpStatusCode.OK, result.StatusCode);
-					Assert.Equal("/named", server.RawUrl);
+					Assert.StartsWith("GET /named HTTP/1.1\n", await head);
+					Assert.Contains("\nHost: " + authority + "\n", await head);
 				}
 				finally
 				{

@@ -10,7 +10,7 @@ namespace Base.Tests
 		[Theory]
 		[InlineData("/tmp/dir/file.txt", "file.txt", "/tmp/dir", "file", ".txt")]
 		[InlineData("C:\\dir\\file.txt", "file.txt", "C:\\dir", "file", ".txt")]
-		[InlineData("file.txt", "file.txt", "file.txt", "file", ".txt")]
+		[InlineData("file.txt", "file.txt", "", "file", ".txt")]
 		[InlineData("/tmp/file.", "file.", "/tmp", "file", "")]
 		[InlineData("/tmp/dir.d/file", "file", "/tmp/dir.d", "file", "")]
 		public void PathParts(string path, string name, string directory, string withoutextension, string extension)

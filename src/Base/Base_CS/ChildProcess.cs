@@ -454,7 +454,7 @@ namespace Base
 			var envpath = Environment.GetEnvironmentVariable("PATH");
 			if (envpath != null)
 			{
-				foreach (var f in envpath.Split(new char[] { ':' }, StringSplitOptions.RemoveEmptyEntries))
+				foreach (var f in envpath.Split(new char[] { Path.PathSeparator }, StringSplitOptions.RemoveEmptyEntries))
 					pathseplist.Add(f);
 			}
 

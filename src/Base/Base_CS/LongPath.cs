@@ -60,7 +60,7 @@ namespace Base.IO
 			if (idx2 >= 0)
 				return fn.Substring(0, idx2);
 
-			return fn;
+			return "";
 		}
 
 		public static string GetFileNameWithoutExtension(string fn)

@@ -61,6 +61,8 @@ namespace Base
 						.Select(x => string.Format("{0}={1}", Utils.UrlEncode(x.Key), Utils.UrlEncode(x.Value))));
 
 				var req = (HttpWebRequest)WebRequest.Create(url);
+				if (host != uri.Host)
+					req.Host = uri.Authority;
 
 				req.Method = method_string;
 
@@ -502,7 +504,8 @@ namespace Base
 			public override async Task CopyToStreamAsync(Stream dest)
 			{
 				await _stream.CopyToAsync(dest);
-				_stream.Position = 0;
+				if (_stream.CanSeek)
+					_stream.Position = _stream.Length - ContentLength.Value;
 			}
 		}
 
