@@ -5,7 +5,7 @@ namespace Base
 {
 	public static class Unix
 	{
-		public const Errno EAGAIN = (Errno)11;
+		public const Errno EAGAIN = Errno.EAGAIN;
 
 		public static uint getuid()
 		{
@@ -19,26 +19,22 @@ namespace Base
 
 		public static Passwd getpwuid(uint uid)
 		{
-			Passwd pwentry = Syscall.getpwuid(uid);
-			return pwentry;
+			return Syscall.getpwuid(uid);
 		}
 
 		public static int open(string pathname, OpenFlags flags, FilePermissions mode)
 		{
-			var r = Syscall.open(pathname, flags, mode);
-			return r;
+			return Syscall.open(pathname, flags, mode);
 		}
 
 		public static int close(int fd)
 		{
-			var r = Syscall.close(fd);
-			return r;
+			return Syscall.close(fd);
 		}
 
 		public static int fcntl(int fd, FcntlCommand cmd, ref Flock flock)
 		{
-			var r = Syscall.fcntl(fd, cmd, ref flock);
-			return r;
+			return Syscall.fcntl(fd, cmd, ref flock);
 		}
 
 		// only valid immediately after syscall with negative return value
