@@ -213,13 +213,12 @@ namespace Base
 
 							if (e is WebException)
 							{
-								var ioe = e as WebException;
-								status = ioe.Status;
-								httpresp = ioe.Response as HttpWebResponse;
+								var wex = e as WebException;
+								status = wex.Status;
+								httpresp = wex.Response as HttpWebResponse;
 							}
 
-							var lastexception = new WebException("Request failed: " + status.ToString(), e, status, httpresp);
-							e = lastexception;
+							e = new WebException("Request failed: " + status.ToString(), e, status, httpresp);
 						}
 
 						// protocol errors still carry a response
@@ -241,11 +240,10 @@ namespace Base
 
 						// invalid request is easy
 						{
-							var gotex = e;
-							if (gotex is UriFormatException || gotex.InnerException is UriFormatException)
+							if (e is UriFormatException || e.InnerException is UriFormatException)
 							{
 								ret.StatusCode = HttpStatusCode.BadRequest;
-								ret.Status = gotex.ToString();
+								ret.Status = e.ToString();
 
 								if (p.Trace)
 									Log.Trace("HTTP {0}: error {1} {2}", reqid, (int)ret.StatusCode, ret.Status);
